@@ -1,0 +1,136 @@
+/*
+ * The main window's jobs as the program joins them: start (config, news, Steam, nickname and server
+ * status reach the page), the nickname action, the fallback panel when the page is missing, and the
+ * map overlays.
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SytaLin.Launcher.Tests
+{
+    public class LauncherFormTests : IDisposable
+    {
+        public LauncherFormTests() { LauncherRun.CleanData(); }
+        public void Dispose() { LauncherRun.CleanData(); }
+
+        /// <summary>
+        /// Answers every A2S_INFO query with a challenge, then with the info of a server of 23 players.
+        /// </summary>
+        internal static UdpClient StartGameServer()
+        {
+            UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            new Thread(delegate ()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        IPEndPoint peer = null;
+                        byte[] request = server.Receive(ref peer);
+                        byte[] reply = request.Length == 25
+                            ? new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x41, 1, 2, 3, 4 }
+                            : ServerQueryTests.Info("Stand-in Sakhal", "sakhal", 23, 60);
+                        server.Send(reply, reply.Length, peer);
+                    }
+                }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+            return server;
+        }
+
+        [Fact]
+        public void StartShowsServerNewsNicknameAndStatus()
+        {
+            using (UdpClient game = StartGameServer())
+            using (TestWeb web = new TestWeb(false))
+            {
+                web.Json("/news.json", new[] { new NewsItem { Date = "18.12.2026", Title = "Вайп", Text = "Сервер очищен." } });
+                string updates = "\"UpdatesUrl\": \"http://localhost:" + web.Port + "/news.json\",";
+                using (LauncherRun run = new LauncherRun(LauncherRun.Config(updates, ((IPEndPoint)game.Client.LocalEndPoint).Port)))
+                {
+                    Dictionary<string, object> state = run.WaitForState(delegate (Dictionary<string, object> s) { return s["Status"] != null; });
+                    Assert.Equal("TEST SERVER", ((Dictionary<string, object>)state["Server"])["Name"]);
+                    Dictionary<string, object> status = (Dictionary<string, object>)state["Status"];
+                    Assert.Equal(true, status["Online"]);
+                    Assert.Equal(23, status["Players"]);
+                    Assert.True((int)status["Ping"] >= 1);
+                    Assert.Equal("Вайп", ((Dictionary<string, object>)((ArrayList)state["News"])[0])["Title"]);
+                    Assert.False(string.IsNullOrWhiteSpace((string)state["Nickname"]));
+
+                    run.Form.HandleAction("nickname:ab");
+                    run.WaitForState(delegate (Dictionary<string, object> s) { return LauncherRun.HasMessage(s, "Ник должен содержать от 3 до 32 символов."); });
+                    run.Form.HandleAction("nickname:  Survivor_01 ");
+                    state = run.WaitForState(delegate (Dictionary<string, object> s) { return LauncherRun.HasMessage(s, "Ник сохранён."); });
+                    Assert.Equal("Survivor_01", state["Nickname"]);
+                    Assert.Equal("Survivor_01", LauncherSettingsService.Load().Nickname);
+                }
+            }
+        }
+
+        [Fact]
+        public void MissingPageShowsFallbackPanel()
+        {
+            string page = Path.Combine(LauncherRun.Base, "launcher-dashboard.html");
+            File.Move(page, page + ".away");
+            try
+            {
+                using (LauncherRun run = new LauncherRun(LauncherRun.Config("", 9)))
+                {
+                    Pump.Until(delegate { return FindControl<BufferedPanel>(run.Form) != null; }, 10000);
+                    Assert.False(FindControl<LauncherDashboard>(run.Form).Visible);
+                }
+            }
+            finally
+            {
+                File.Move(page + ".away", page);
+            }
+        }
+
+        [Fact]
+        public void MapOpensTacticalThenWebMapAndCloses()
+        {
+            using (LauncherRun run = new LauncherRun(LauncherRun.Config("", 9)))
+            {
+                run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
+                run.Form.HandleAction("map");
+                SakhalMapOverlay map = FindControl<SakhalMapOverlay>(run.Form);
+                Assert.NotNull(map);
+                Invoke(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width - 100, map.Height - 90, 0));
+                Pump.Until(delegate { return FindControl<WebMapOverlay>(run.Form) != null; }, 10000);
+                Assert.Null(FindControl<SakhalMapOverlay>(run.Form));
+                Assert.True(File.Exists(Path.Combine(LauncherRun.Data, "Maps", "Sakhal-20260902-5", "index.html")));
+
+                run.Form.HandleAction("map");
+                map = FindControl<SakhalMapOverlay>(run.Form);
+                Invoke(map, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                Pump.Until(delegate { return FindControl<SakhalMapOverlay>(run.Form) == null; }, 5000);
+                Assert.True(map.IsDisposed);
+            }
+        }
+
+        internal static T FindControl<T>(Control parent) where T : Control
+        {
+            foreach (Control control in parent.Controls)
+            {
+                T found = control as T ?? FindControl<T>(control);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        internal static void Invoke(object target, string method, object argument)
+        {
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { argument });
+        }
+    }
+}
