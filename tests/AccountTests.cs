@@ -92,14 +92,22 @@ namespace SytaLin.Launcher.Tests
         public void AccountActionLinksTheWebsiteAccount()
         {
             using (TestWeb web = Website(true))
-            using (LauncherRun run = new LauncherRun(LauncherRun.Config("\"WebsiteUrl\": \"https://localhost:" + web.Port + "\",", 9)))
             {
-                run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
-                Assert.False(LauncherSettingsService.Load().WebsiteAccountLinked);
-                run.Form.HandleAction("account");
-                Dictionary<string, object> state = run.WaitForState(delegate (Dictionary<string, object> s) { return s["Account"] != null; });
-                Assert.Equal("Survivor", ((Dictionary<string, object>)state["Account"])["DisplayName"]);
-                Assert.True(LauncherSettingsService.Load().WebsiteAccountLinked);
+                string config = LauncherRun.Config("\"WebsiteUrl\": \"https://localhost:" + web.Port + "\",", 9);
+                using (LauncherRun run = new LauncherRun(config))
+                {
+                    run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
+                    Assert.False(LauncherSettingsService.Load().WebsiteAccountLinked);
+                    run.Form.HandleAction("account");
+                    Dictionary<string, object> state = run.WaitForState(delegate (Dictionary<string, object> s) { return s["Account"] != null; });
+                    Assert.Equal("Survivor", ((Dictionary<string, object>)state["Account"])["DisplayName"]);
+                    Assert.True(LauncherSettingsService.Load().WebsiteAccountLinked);
+                }
+                // Started again, the launcher checks the link it saved, with the cookies it kept.
+                using (LauncherRun run = new LauncherRun(config))
+                {
+                    run.WaitForState(delegate (Dictionary<string, object> s) { return s["Account"] != null; });
+                }
             }
         }
     }

@@ -118,6 +118,28 @@ namespace SytaLin.Launcher.Tests
             }
         }
 
+        [Fact]
+        public void OtherHostsAreCancelledAndLeftToTheShell()
+        {
+            using (TestWeb web = new TestWeb(false))
+            {
+                int requests = 0;
+                web.Routes["/page"] = delegate { requests++; return new TestResponse(); };
+                using (LauncherRun run = new LauncherRun(LauncherRun.Config("\"WebsiteUrl\": \"http://localhost:" + web.Port + "\",", 9)))
+                {
+                    run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
+                    LauncherDashboard dashboard = FindControl<LauncherDashboard>(run.Form);
+                    List<string> completed = new List<string>();
+                    dashboard.NavigationCompleted += delegate (object sender, LauncherNavigationEventArgs e) { completed.Add(e.Url); };
+                    dashboard.Navigate("http://127.0.0.1:" + web.Port + "/page");
+                    dashboard.Navigate("http://localhost:" + web.Port + "/page");
+                    Pump.Until(delegate { return completed.Count > 0; }, 10000);
+                    Assert.Equal(new[] { "http://localhost:" + web.Port + "/page" }, completed.ToArray());
+                    Assert.Equal(1, requests);
+                }
+            }
+        }
+
         internal static T FindControl<T>(Control parent) where T : Control
         {
             foreach (Control control in parent.Controls)
