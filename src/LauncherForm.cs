@@ -237,7 +237,15 @@ namespace SytaLin.Launcher
                         return;
                     }
                     LauncherSettings changed = new LauncherSettings { Nickname = _settings.Nickname, WebsiteAccountLinked = true };
-                    LauncherSettingsService.Save(changed);
+                    try
+                    {
+                        LauncherSettingsService.Save(changed);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowError(exception);
+                        return;
+                    }
                     _settings = changed;
                     _profile = profile;
                     ShowMessage("Аккаунт сайта привязан.");
@@ -299,13 +307,8 @@ namespace SytaLin.Launcher
 
         private void ShowMap()
         {
-            if (_mapPicture == null)
-            {
-                using (Stream stream = typeof(LauncherForm).Assembly.GetManifestResourceStream("SytaLin.Launcher.SakhalMap.png"))
-                {
-                    _mapPicture = new Bitmap(stream);
-                }
-            }
+            // The bitmap reads from its stream for as long as it lives, so the stream stays open.
+            if (_mapPicture == null) _mapPicture = new Bitmap(typeof(LauncherForm).Assembly.GetManifestResourceStream("SytaLin.Launcher.SakhalMap.png"));
             SakhalMapOverlay map = new SakhalMapOverlay(_mapPicture);
             map.CloseRequested += delegate { Post(CloseOverlay); };
             map.FullWebMapRequested += delegate { Post(ShowWebMap); };
@@ -490,7 +493,7 @@ namespace SytaLin.Launcher
         {
             try
             {
-                if (!IsDisposed) BeginInvoke(action);
+                if (!IsDisposed) BeginInvoke((Action)delegate { if (!IsDisposed) action(); });
             }
             catch (InvalidOperationException)
             {

@@ -162,6 +162,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly CookieContainer _cookies = new CookieContainer();
         private readonly string _cookieFile;
         private readonly List<Uri> _origins = new List<Uri>();
+        private bool _closed;
 
         public CoreWebView2Settings Settings { get; private set; }
         public CoreWebView2CookieManager CookieManager { get; private set; }
@@ -197,6 +198,7 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Close()
         {
+            _closed = true;
             lock (Open) Open.Remove(this);
         }
 
@@ -227,6 +229,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
+            if (_closed) throw new ObjectDisposedException("CoreWebView2");
             Uri target = new Uri(uri);
             Post(delegate
             {
@@ -303,6 +306,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
+            if (_closed) throw new ObjectDisposedException("CoreWebView2");
             Console.Out.WriteLine(javaScript.Replace("\r", " ").Replace("\n", " "));
             Console.Out.Flush();
             return Task.FromResult("null");
