@@ -45,6 +45,7 @@ namespace SytaLin.Launcher
         private bool _querying;
         private bool _pageLoaded;
         private BufferedPanel _fallback;
+        private string _fallbackReason;
         private Control _overlay;
 
         public LauncherForm()
@@ -357,6 +358,10 @@ namespace SytaLin.Launcher
         private void ShowFallback()
         {
             if (_fallback != null) return;
+            string page = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-dashboard.html");
+            _fallbackReason = File.Exists(page)
+                ? "Встроенный браузер Microsoft Edge WebView2 не запустился. Установите WebView2 Runtime и перезапустите лаунчер."
+                : "Файл интерфейса launcher-dashboard.html не найден рядом с лаунчером. Переустановите лаунчер.";
             _fallback = new BufferedPanel { Dock = DockStyle.Fill, BackColor = Theme.Background };
             _fallback.Paint += PaintFallback;
             ContextMenuStrip menu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), ShowImageMargin = false, ForeColor = Theme.Text, Font = Theme.Font(10f, FontStyle.Bold) };
@@ -393,12 +398,8 @@ namespace SytaLin.Launcher
         {
             Graphics g = e.Graphics;
             int width = _fallback.ClientSize.Width - 80;
-            string page = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-dashboard.html");
-            string reason = File.Exists(page)
-                ? "Встроенный браузер Microsoft Edge WebView2 не запустился. Установите WebView2 Runtime и перезапустите лаунчер."
-                : "Файл интерфейса launcher-dashboard.html не найден рядом с лаунчером. Переустановите лаунчер.";
             TextRenderer.DrawText(g, "SYTALIN  //  ИНТЕРФЕЙС НЕДОСТУПЕН", Theme.DisplayFont(20f, FontStyle.Bold), new Rectangle(40, 100, width, 40), Theme.Text, TextFormatFlags.Left);
-            TextRenderer.DrawText(g, reason, Theme.Font(10f, FontStyle.Regular), new Rectangle(40, 150, width, 50), Theme.Muted, TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(g, _fallbackReason, Theme.Font(10f, FontStyle.Regular), new Rectangle(40, 150, width, 50), Theme.Muted, TextFormatFlags.WordBreak);
             int y = 220;
             if (_config != null)
             {
