@@ -85,7 +85,7 @@ namespace SytaLin.Launcher
                 LauncherSettings settings = LauncherSettingsService.Load();
                 SteamAccountInfo account = _steam.GetAccountInfo();
                 List<ModInstallState> mods = _steam.GetModStates(config.Mods);
-                if (string.IsNullOrWhiteSpace(settings.Nickname)) settings.Nickname = LauncherSettingsService.CreateDefaultNickname(account);
+                if (string.IsNullOrWhiteSpace(settings.Nickname)) settings.Nickname = LauncherSettingsService.CreateDefaultNickname(account.IsLoggedOn ? account : null);
                 return delegate
                 {
                     _config = config;
@@ -119,10 +119,12 @@ namespace SytaLin.Launcher
             RunInBackground(delegate
             {
                 ServerStatus status = ServerQuery.Query(server, QueryTimeout);
+                SteamAccountInfo account = _steam.GetAccountInfo();
                 return delegate
                 {
                     _querying = false;
                     _status = status;
+                    _account = account;
                     PushState();
                 };
             }, false);

@@ -1,7 +1,7 @@
 /*
  * The main window's jobs as the program joins them: start (config, news, Steam, nickname and server
- * status reach the page), the nickname action, the fallback panel when the page is missing, and the
- * map overlays.
+ * status reach the page; without Steam the nickname is the user name), the nickname action, the
+ * fallback panel when the page is missing, and the map overlays.
  */
 using System;
 using System.Collections;
@@ -74,6 +74,17 @@ namespace SytaLin.Launcher.Tests
                     Assert.Equal("Survivor_01", state["Nickname"]);
                     Assert.Equal("Survivor_01", LauncherSettingsService.Load().Nickname);
                 }
+            }
+        }
+
+        [Fact]
+        public void StartWithoutSteamTakesTheUserNameAsNickname()
+        {
+            using (LauncherRun run = new LauncherRun(LauncherRun.Config("", 9)))
+            {
+                Dictionary<string, object> state = run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
+                Assert.Equal(false, ((Dictionary<string, object>)state["Steam"])["SteamRunning"]);
+                Assert.Equal(LauncherSettingsService.CreateDefaultNickname(null), state["Nickname"]);
             }
         }
 
