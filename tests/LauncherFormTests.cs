@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -116,14 +115,14 @@ namespace SytaLin.Launcher.Tests
                 run.Form.HandleAction("map");
                 SakhalMapOverlay map = FindControl<SakhalMapOverlay>(run.Form);
                 Assert.NotNull(map);
-                Invoke(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width - 100, map.Height - 90, 0));
+                SakhalMapOverlayTests.Private(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width - 100, map.Height - 90, 0));
                 Pump.Until(delegate { return FindControl<WebMapOverlay>(run.Form) != null; }, 10000);
                 Assert.Null(FindControl<SakhalMapOverlay>(run.Form));
                 Assert.True(File.Exists(Path.Combine(LauncherRun.Data, "Maps", "Sakhal-20260902-5", "index.html")));
 
                 run.Form.HandleAction("map");
                 map = FindControl<SakhalMapOverlay>(run.Form);
-                Invoke(map, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                SakhalMapOverlayTests.Private(map, "OnKeyDown", new KeyEventArgs(Keys.Escape));
                 Pump.Until(delegate { return FindControl<SakhalMapOverlay>(run.Form) == null; }, 5000);
                 Assert.True(map.IsDisposed);
             }
@@ -159,11 +158,6 @@ namespace SytaLin.Launcher.Tests
                 if (found != null) return found;
             }
             return null;
-        }
-
-        internal static void Invoke(object target, string method, object argument)
-        {
-            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { argument });
         }
     }
 }

@@ -11,7 +11,7 @@ namespace SytaLin.Launcher.Tests
 {
     public class SakhalMapOverlayTests
     {
-        private static object Private(object target, string name, params object[] arguments)
+        internal static object Private(object target, string name, params object[] arguments)
         {
             BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             MethodInfo method = target.GetType().GetMethod(name, flags);
@@ -27,20 +27,20 @@ namespace SytaLin.Launcher.Tests
                 map.CloseRequested += delegate { closes++; };
                 RectangleF mapRect = (RectangleF)Private(map, "GetMapRectangle");
                 PointF town = (PointF)Private(map, "ToScreen", new PointF(12895f, 8087f), mapRect);
-                LauncherFormTests.Invoke(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (int)town.X + 5, (int)town.Y - 5, 0));
+                Private(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (int)town.X + 5, (int)town.Y - 5, 0));
                 Assert.Equal(2, Private(map, "_selected"));
-                LauncherFormTests.Invoke(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (int)town.X + 40, (int)town.Y, 0));
+                Private(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (int)town.X + 40, (int)town.Y, 0));
                 Assert.Equal(2, Private(map, "_selected"));
 
-                for (int i = 0; i < 20; i++) LauncherFormTests.Invoke(map, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 400, 400, 120));
+                for (int i = 0; i < 20; i++) Private(map, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 400, 400, 120));
                 Assert.Equal(5f, Private(map, "_zoom"));
-                for (int i = 0; i < 20; i++) LauncherFormTests.Invoke(map, "OnKeyDown", new KeyEventArgs(Keys.Subtract));
+                for (int i = 0; i < 20; i++) Private(map, "OnKeyDown", new KeyEventArgs(Keys.Subtract));
                 Assert.Equal(1f, Private(map, "_zoom"));
-                LauncherFormTests.Invoke(map, "OnKeyDown", new KeyEventArgs(Keys.Add));
+                Private(map, "OnKeyDown", new KeyEventArgs(Keys.Add));
                 Assert.Equal(1.25f, Private(map, "_zoom"));
 
-                LauncherFormTests.Invoke(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width - 40, 30, 0));
-                LauncherFormTests.Invoke(map, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                Private(map, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, map.Width - 40, 30, 0));
+                Private(map, "OnKeyDown", new KeyEventArgs(Keys.Escape));
                 Assert.Equal(2, closes);
             }
         }
