@@ -175,17 +175,25 @@ namespace SytaLin.Launcher
 
         private void SaveNickname(string nickname)
         {
-            LauncherSettings changed = new LauncherSettings { Nickname = nickname, WebsiteAccountLinked = _settings.WebsiteAccountLinked };
+            if (SaveSettings(new LauncherSettings { Nickname = nickname, WebsiteAccountLinked = _settings.WebsiteAccountLinked })) ShowMessage("Ник сохранён.");
+        }
+
+        /// <summary>
+        /// Saves the settings and keeps them; a failed save is shown and false returned.
+        /// </summary>
+        private bool SaveSettings(LauncherSettings changed)
+        {
             try
             {
                 LauncherSettingsService.Save(changed);
-                _settings = changed;
-                ShowMessage("Ник сохранён.");
             }
             catch (Exception exception)
             {
                 ShowError(exception);
+                return false;
             }
+            _settings = changed;
+            return true;
         }
 
         private void InstallMods(bool play)
@@ -239,17 +247,7 @@ namespace SytaLin.Launcher
                         PushState();
                         return;
                     }
-                    LauncherSettings changed = new LauncherSettings { Nickname = _settings.Nickname, WebsiteAccountLinked = true };
-                    try
-                    {
-                        LauncherSettingsService.Save(changed);
-                    }
-                    catch (Exception exception)
-                    {
-                        ShowError(exception);
-                        return;
-                    }
-                    _settings = changed;
+                    if (!SaveSettings(new LauncherSettings { Nickname = _settings.Nickname, WebsiteAccountLinked = true })) return;
                     _profile = profile;
                     ShowMessage("Аккаунт сайта привязан.");
                     _dashboard.NavigateLocal();
