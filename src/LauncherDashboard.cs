@@ -158,6 +158,10 @@ namespace SytaLin.Launcher
                 core.SetVirtualHostNameToFolderMapping("launcher.sytalin.local", _root, CoreWebView2HostResourceAccessKind.Allow);
                 core.WebMessageReceived += delegate(object messageSender, CoreWebView2WebMessageReceivedEventArgs message)
                 {
+                    // Only the dashboard page on the virtual host may ask for launcher actions; a
+                    // message from any other page, such as the website, is dropped.
+                    Uri source;
+                    if (!Uri.TryCreate(message.Source, UriKind.Absolute, out source) || source.Scheme != Uri.UriSchemeHttps || !string.Equals(source.Host, "launcher.sytalin.local", StringComparison.OrdinalIgnoreCase)) return;
                     EventHandler<LauncherActionEventArgs> handler = ActionRequested;
                     // The page's message text goes to ActionRequested as it is;
                     // LauncherActionEventArgs turns a null text into an empty string.

@@ -1,7 +1,7 @@
 /*
  * The main window's jobs as the program joins them: start (config, news, Steam, nickname and server
  * status reach the page; without Steam the nickname is the user name), the nickname action, the
- * fallback panel when the page is missing, and the map overlays.
+ * fallback panel when the page is missing, the map overlays, and links and messages from other pages.
  */
 using System;
 using System.Collections;
@@ -12,6 +12,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace SytaLin.Launcher.Tests
@@ -129,7 +131,7 @@ namespace SytaLin.Launcher.Tests
         }
 
         [Fact]
-        public void OtherHostsAreCancelledAndLeftToTheShell()
+        public void OtherHostsAreLeftToTheShellAndTheWebsiteSendsNoActions()
         {
             using (TestWeb web = new TestWeb(false))
             {
@@ -139,6 +141,11 @@ namespace SytaLin.Launcher.Tests
                 {
                     run.WaitForState(delegate (Dictionary<string, object> s) { return true; });
                     LauncherDashboard dashboard = FindControl<LauncherDashboard>(run.Form);
+                    CoreWebView2 core = ((WebView2)SakhalMapOverlayTests.Private(dashboard, "_webView")).CoreWebView2;
+                    List<string> actions = new List<string>();
+                    dashboard.ActionRequested += delegate (object sender, LauncherActionEventArgs e) { actions.Add(e.Action); };
+                    SakhalMapOverlayTests.Private(core, "PostWebMessage", "nickname:Survivor_02");
+                    Pump.Until(delegate { return actions.Count > 0; }, 5000);
                     List<string> completed = new List<string>();
                     dashboard.NavigationCompleted += delegate (object sender, LauncherNavigationEventArgs e) { completed.Add(e.Url); };
                     dashboard.Navigate("http://127.0.0.1:" + web.Port + "/page");
@@ -146,6 +153,14 @@ namespace SytaLin.Launcher.Tests
                     Pump.Until(delegate { return completed.Count > 0; }, 10000);
                     Assert.Equal(new[] { "http://localhost:" + web.Port + "/page" }, completed.ToArray());
                     Assert.Equal(1, requests);
+
+                    // The website is shown now: a message from it is no launcher action.
+                    SakhalMapOverlayTests.Private(core, "PostWebMessage", "map");
+                    bool handled = false;
+                    run.Form.BeginInvoke((MethodInvoker)delegate { handled = true; });
+                    Pump.Until(delegate { return handled; }, 5000);
+                    Assert.Equal(new[] { "nickname:Survivor_02" }, actions.ToArray());
+                    Assert.Null(FindControl<SakhalMapOverlay>(run.Form));
                 }
             }
         }

@@ -6,7 +6,7 @@
  * succeeds when it exists, any other http(s) address is fetched with a cookie container whose
  * cookies CookieManager returns and which is kept in the user data folder. ExecuteScriptAsync
  * prints the script as one line on standard output, and each line typed on standard input reaches
- * the host as a web message, so a person drives the page by typing its actions.
+ * the host as a web message from the page shown, so a person drives the page by typing its actions.
  */
 using System;
 using System.Collections.Generic;
@@ -144,7 +144,11 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
         private readonly string _message;
-        internal CoreWebView2WebMessageReceivedEventArgs(string message) { _message = message; }
+        internal CoreWebView2WebMessageReceivedEventArgs(string message, Uri source) { _message = message; Source = source == null ? null : source.ToString(); }
+        /// <summary>
+        /// The address of the document that sent the message: the page the browser shows.
+        /// </summary>
+        public string Source { get; private set; }
         public string TryGetWebMessageAsString() { return _message; }
     }
 
@@ -210,16 +214,20 @@ namespace Microsoft.Web.WebView2.Core
                 string message = line.Trim();
                 List<CoreWebView2> targets;
                 lock (Open) targets = new List<CoreWebView2>(Open);
-                foreach (CoreWebView2 core in targets)
-                {
-                    CoreWebView2 target = core;
-                    target.Post(delegate
-                    {
-                        EventHandler<CoreWebView2WebMessageReceivedEventArgs> handler = target.WebMessageReceived;
-                        if (handler != null) handler(target, new CoreWebView2WebMessageReceivedEventArgs(message));
-                    });
-                }
+                foreach (CoreWebView2 core in targets) core.PostWebMessage(message);
             }
+        }
+
+        /// <summary>
+        /// Sends a message from the page the browser shows, as the page's script would.
+        /// </summary>
+        internal void PostWebMessage(string message)
+        {
+            Post(delegate
+            {
+                EventHandler<CoreWebView2WebMessageReceivedEventArgs> handler = WebMessageReceived;
+                if (handler != null) handler(this, new CoreWebView2WebMessageReceivedEventArgs(message, _owner.Source));
+            });
         }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
