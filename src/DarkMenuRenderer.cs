@@ -3,12 +3,8 @@
  * professional tool strip renderer, which reads the overridden colours when it paints drop-downs,
  * selections, image margins and separators.
  */
-using System.CodeDom.Compiler;
-using System.Web.Script.Serialization;
 using System.Drawing;
-using System.IO.Compression;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace SytaLin.Launcher {
     internal sealed class DarkMenuRenderer : ToolStripProfessionalRenderer {
