@@ -13,10 +13,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 namespace SytaLin.Launcher
 {
     public static class ConfigService

@@ -6,7 +6,6 @@
  * check. DownloadInstaller then saves the installer to a temp file and verifies its SHA-256
  * digest. StartInstaller runs that verified file with silent-update arguments.
  */
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
