@@ -169,10 +169,10 @@ namespace SytaLin.Launcher
 
             // Setup is only started here, and its result arrives later through the
             // CoreWebView2InitializationCompleted event.
-            ShownInitialize();
+            BeginInitialization();
         }
 
-        private void ShownInitialize()
+        private void BeginInitialization()
         {
             // The returned task is not awaited, so this catch sees only exceptions thrown while
             // starting, and later failures come through the completion event.
