@@ -24,7 +24,8 @@ namespace SytaLin.Launcher
     public sealed class SteamService
     {
         /// <summary>
-        /// Used both as the app id handed to Steam and as the folder name under workshop\content.
+        /// The app id handed to Steam, the folder name under workshop\content and the end of the
+        /// game's uninstall registry key.
         /// </summary>
         const string DayZAppId = "221100";
         /// <summary>
@@ -475,7 +476,7 @@ namespace SytaLin.Launcher
         /// </summary>
         public string FindDayZFolder()
         {
-            string regKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 221100";
+            string regKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App " + DayZAppId;
             string direct = Convert.ToString(Registry.GetValue(regKey, "InstallLocation", null));
             if (!String.IsNullOrWhiteSpace(direct) && File.Exists(Path.Combine(direct, "DayZ_x64.exe"))) return direct;
             foreach (string library in FindSteamLibraries())
