@@ -159,7 +159,7 @@ namespace SytaLin.Launcher
         /// </summary>
         private void DrawGrid(Graphics g, RectangleF mapRect)
         {
-            using (Pen pen = new Pen(Color.FromArgb(42, 240, 183, 48), 1f))
+            using (Pen pen = new Pen(Color.FromArgb(42, Theme.Amber), 1f))
             {
                 pen.DashStyle = DashStyle.Dash;
                 for (int i = 1; i < 8; i++)
@@ -243,7 +243,7 @@ namespace SytaLin.Launcher
             DrawText(g, "КАРТА ПРОЕКТА", Theme.Font(7.5f, FontStyle.Bold), Theme.Amber, new Rectangle(rect.X + 20, rect.Y + 18, rect.Width - 40, 22), ContentAlignment.MiddleLeft);
             DrawText(g, "САХАЛ", Theme.DisplayFont(24f, FontStyle.Bold), Theme.Text, new Rectangle(rect.X + 18, rect.Y + 48, rect.Width - 36, 42), ContentAlignment.MiddleLeft);
             DrawText(g, "11 075 ТОЧЕК  /  60 ЛОКАЦИЙ", Theme.Font(8f, FontStyle.Bold), Theme.Muted, new Rectangle(rect.X + 20, rect.Y + 92, rect.Width - 40, 24), ContentAlignment.MiddleLeft);
-            using (Pen divider = new Pen(Color.FromArgb(65, 144, 137, 112)))
+            using (Pen divider = new Pen(Color.FromArgb(65, Theme.Muted)))
             {
                 g.DrawLine(divider, rect.X + 20, rect.Y + 126, rect.Right - 20, rect.Y + 126);
             }
