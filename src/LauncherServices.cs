@@ -134,17 +134,15 @@ namespace SytaLin.Launcher {
                 using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                     input.CopyTo(output);
                 }
-                {
-                    var expected = manifest.Sha256.Trim();
-                    string actual;
-                    using (var stream = File.OpenRead(path))
-                    using (var sha = System.Security.Cryptography.SHA256.Create()) actual = ToHex(sha.ComputeHash(stream));
-                    // ToHex yields 64 lowercase characters for the 32-byte digest, and the
-                    // comparison ignores case, so an uppercase digest in the manifest still
-                    // matches.
-                    if (!string.Equals(expected, actual, System.StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException("Проверка целостности обновления не пройдена.");
-                }
+                var expected = manifest.Sha256.Trim();
+                string actual;
+                using (var stream = File.OpenRead(path))
+                using (var sha = System.Security.Cryptography.SHA256.Create()) actual = ToHex(sha.ComputeHash(stream));
+                // ToHex yields 64 lowercase characters for the 32-byte digest, and the
+                // comparison ignores case, so an uppercase digest in the manifest still
+                // matches.
+                if (!string.Equals(expected, actual, System.StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Проверка целостности обновления не пройдена.");
                 return path;
             } catch {
                 try { if (File.Exists(path)) File.Delete(path); } catch {}
