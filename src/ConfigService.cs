@@ -279,7 +279,7 @@ namespace SytaLin.Launcher
                     return null;
                 }
                 var envelope = Json.Deserialize<JsonCacheEnvelope>(File.ReadAllText(cachePath, Encoding.UTF8));
-                    if (envelope != null && string.Equals(envelope.SourceUrl, url, StringComparison.OrdinalIgnoreCase) && ValidateMods(envelope.Mods))
+                if (envelope != null && string.Equals(envelope.SourceUrl, url, StringComparison.OrdinalIgnoreCase) && ValidateMods(envelope.Mods))
                 {
                     return envelope.Mods;
                 }
